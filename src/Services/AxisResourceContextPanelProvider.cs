@@ -45,7 +45,7 @@ namespace Plugin.Platform.Motion.Services
             // Source leaves the view model unscoped.
             if (request.Source is KeyValuePair<string, IReadOnlyList<string>> scope)
             {
-                viewModel.SetAxisScope(scope);
+                viewModel.SetAxisScope(scope.Value);
             }
 
             // The scope is applied before selection so the preselect runs against the scoped axis

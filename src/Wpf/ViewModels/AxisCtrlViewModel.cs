@@ -15,7 +15,6 @@ using SDM.Motion.Runtime.Services;
 using SDM.UI.Foundation.Dialogs;
 using SDM.UI.Foundation.Localization;
 using SDM.UI.Foundation.Mvvm;
-using SDM.UI.Foundation.Toast;
 
 namespace Plugin.Platform.Motion.Wpf.ViewModels
 {

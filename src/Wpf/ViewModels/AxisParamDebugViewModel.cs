@@ -7,16 +7,17 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.Input;
+using RelayCommand = CommunityToolkit.Mvvm.Input.RelayCommand;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using Prism.Events;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.UI.Foundation.Mvvm;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.Motion.Abstractions;
-using BRAVANIA.Motion.Models;
-using BRAVANIA.Core.Security;
+using SDM.Core.Abstractions;
+using SDM.UI.Foundation.Mvvm;
+using SDM.UI.Foundation.Localization;
+using SDM.Motion.Abstractions;
+using SDM.Motion.Models;
+using SDM.Core.Security;
 
 namespace Plugin.Platform.Motion.Wpf.ViewModels
 {
@@ -99,7 +100,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                 _logger.Info($"轴 {_axisItem.Name} 执行运动: 目标={TargetPosition}, 速度={commandedVelocity}, 模式={ProfileType}");
                 // The sign of the move comes from the absolute target. The distance computed above
                 // is used only for S-curve feasibility.
-                var success = await _axis.MoveAbsAsync(TargetPosition, commandedVelocity, cancellationToken: ct);
+                var success = await _axis.MoveAbsAsync(TargetPosition, commandedVelocity, ct: ct);
                 if (success)
                 {
                     _logger.Info($"轴 {_axisItem.Name} 运动完成: 目标={TargetPosition}");

@@ -21,6 +21,7 @@ using SDM.Plugin.SDK.Registration;
 using SDM.UI.Foundation.Dialogs;
 using SDM.UI.Foundation.Localization;
 using SDM.UI.Foundation.Mvvm;
+using MotionCardConnectionTestResult = Plugin.Platform.Motion.Services.MotionCardConnectionTestResult;
 
 namespace Plugin.Platform.Motion.Wpf.ViewModels;
 

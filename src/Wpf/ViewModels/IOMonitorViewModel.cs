@@ -23,7 +23,6 @@ using SDM.Motion.Abstractions;
 using Prism.Events;
 using SDM.Plugin.SDK.Registration;
 using SDM.Plugin.SDK.Units;
-using Plugin.Platform.Motion.Wpf.Events;
 using Prism.Navigation.Regions;
 
 namespace Plugin.Platform.Motion.Wpf.ViewModels

@@ -8,7 +8,6 @@ using SDM.Core.Events;
 using SDM.Core.Security;
 using SDM.Motion.Abstractions;
 using SDM.Plugin.SDK.Registration;
-using SDM.Plugin.Wpf;
 using SDM.UI.Foundation.Localization;
 using SDM.UI.Foundation.Mvvm;
 using SDM.UI.Foundation.Dialogs;
