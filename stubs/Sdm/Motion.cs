@@ -238,7 +238,7 @@ namespace SDM.Motion.Abstractions
         /// <summary>Rebuilds cards, hardware table and endpoints from the saved configuration.</summary>
         void ReloadFromCfg();
 
-        /// <summary>Reapplies the saved axis parameters to the running axes.</summary>
+        /// <summary>Reapplies the saved axis parameters to the running axes and announces the reload.</summary>
         void ReloadAxisParamsFromCfg();
     }
 

@@ -242,12 +242,21 @@ namespace SDM.Motion.Runtime.Simulation
             return Task.CompletedTask;
         }
 
-        /// <summary>Travels to the home switch at position 0 with the home velocity.</summary>
+        /// <summary>
+        /// Travels to the home switch at position 0 with the home velocity; without a home velocity
+        /// the switch is found at once.
+        /// </summary>
         public async Task<bool> HomeAsync(MotionAxisHomeOptions options, CancellationToken ct = default)
         {
-            if (!await MoveToAsync(0, options.VelocityMmPerSec, ct)) return false;
-            lock (_sync) _homed = true;
-            return true;
+            if (options.VelocityMmPerSec > 0 && !await MoveToAsync(0, options.VelocityMmPerSec, ct)) return false;
+            lock (_sync)
+            {
+                if (!CanMove()) return false;
+                Halt();
+                _position = 0;
+                _homed = true;
+                return true;
+            }
         }
 
         public Task<bool> MoveAbsAsync(double positionMm, double? velocity = null, CancellationToken ct = default)
@@ -473,6 +482,8 @@ namespace SDM.Motion.Runtime.Simulation
                     card.ApplyAxisParams(options.Axis);
                 }
             }
+
+            events.GetEvent<PubSubEvent<MotionRuntimeReloadedEvent>>().Publish(new MotionRuntimeReloadedEvent());
         }
 
         public Task InitializeAsync(CancellationToken ct)

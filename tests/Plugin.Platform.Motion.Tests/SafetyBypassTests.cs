@@ -15,7 +15,7 @@ public class SafetyBypassTests
     private SafetyBypassSettingsViewModel CreateViewModel(IDialogService? dialogs)
     {
         var events = new EventAggregator();
-        return new SafetyBypassSettingsViewModel(_bypass, new TraceLogService(), events, events, new SignedIn("张工"), _audit, dialogs);
+        return new SafetyBypassSettingsViewModel(_bypass, new TraceLogService(), events, events, new SignedIn("张工"), _audit, dialogs!);
     }
 
     [Fact]
