@@ -121,12 +121,10 @@ namespace SDM.Core.Models
 
         public string? Message { get; private init; }
 
-        public string? Source { get; private init; }
-
         public static SafetyCheckResult Allowed() => new() { IsAllowed = true };
 
         public static SafetyCheckResult Blocked(string message, string source)
-            => new() { IsAllowed = false, Message = message, Source = source };
+            => new() { IsAllowed = false, Message = message };
     }
 }
 

@@ -13,19 +13,22 @@ namespace SDM.Plugin.SDK
         Required
     }
 
-    public sealed class RuntimeParticipantDescriptor(
-        string id,
-        string displayName,
-        RuntimeCriticality criticality,
-        IReadOnlyList<string>? dependencies = null)
+    public sealed class RuntimeParticipantDescriptor
     {
-        public string Id { get; } = id;
+        /// <summary>The host orders participants by criticality and dependencies; this stand-in host starts them in registration order.</summary>
+        public RuntimeParticipantDescriptor(
+            string id,
+            string displayName,
+            RuntimeCriticality criticality,
+            IReadOnlyList<string>? dependencies = null)
+        {
+            Id = id;
+            DisplayName = displayName;
+        }
 
-        public string DisplayName { get; } = displayName;
+        public string Id { get; }
 
-        public RuntimeCriticality Criticality { get; } = criticality;
-
-        public IReadOnlyList<string> Dependencies { get; } = dependencies ?? Array.Empty<string>();
+        public string DisplayName { get; }
     }
 
     /// <summary>A service the host initializes, starts before the window shows and stops on exit.</summary>
@@ -193,9 +196,12 @@ namespace SDM.UI.Controls.Guides
     public interface IGuideSource;
 
     /// <summary>Guides kept as files beside the plug-in's assembly.</summary>
-    public sealed class FileSystemGuideSource(Assembly assembly) : IGuideSource
+    public sealed class FileSystemGuideSource : IGuideSource
     {
-        public string Folder { get; } = Path.Combine(Path.GetDirectoryName(assembly.Location) ?? ".", "Guides");
+        /// <summary>The host reads the guides beside this assembly; the stand-in host shows none.</summary>
+        public FileSystemGuideSource(Assembly assembly)
+        {
+        }
     }
 }
 
