@@ -489,7 +489,7 @@ namespace SDM.Motion.Runtime.Simulation
         public Task InitializeAsync(CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
-            Rebuild();
+            ReloadFromCfg();
             return Task.CompletedTask;
         }
 

@@ -442,11 +442,11 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
                         AdCount = existingCard.AdCount,
                         DaCount = existingCard.DaCount
                     };
-                }, ct).ConfigureAwait(false);
+                }, ct).ConfigureAwait(true);
             }
             else
             {
-                result = await _host.CardCfg.TestConnectionAsync(_selectedCard).ConfigureAwait(false);
+                result = await _host.CardCfg.TestConnectionAsync(_selectedCard).ConfigureAwait(true);
             }
 
             ConnectionTestResult = result.Success;
