@@ -26,7 +26,12 @@ public partial class AxisCtrlView : UserControl
         _plotView = new ImagePlotView(PlotImage, PlotHost);
         Loaded += (_, _) => _viewModel.Activate();
         Unloaded += (_, _) => _viewModel.Deactivate();
-        ParamDebugExpander.Expanded += (_, _) => _viewModel.EnsureParamDebugInitialized();
+        ParamDebugExpander.Expanded += (_, _) =>
+        {
+            _viewModel.EnsureParamDebugInitialized();
+            // Starts the panel from where the axis stands now.
+            _viewModel.ParamDebugViewModel?.UpdateCurrentPosition();
+        };
         PlotHost.SizeChanged += (_, _) => _plotView.InvalidatePlot(false);
         _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         AttachDebugViewModel(_viewModel.ParamDebugViewModel);
