@@ -75,6 +75,11 @@ public class StartTests
         new MotionModule().OnInitialized(new ContainerProvider(new ServiceCollection().BuildServiceProvider()));
 
         Assert.Equal(("Motion", typeof(MotionModule).Assembly), Assert.Single(localization.Registered));
+
+        var hostLocalization = new LocalizationService();
+        new MotionModule().OnInitialized(new ContainerProvider(
+            new ServiceCollection().AddSingleton<ILocalizationService>(hostLocalization).BuildServiceProvider()));
+        Assert.Equal("命令安全互锁临时旁路", hostLocalization.GetText("Motion.SafetyBypass.Title", "Motion.SafetyBypass.Title"));
     }
 
     [Fact]
