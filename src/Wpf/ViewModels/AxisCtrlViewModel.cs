@@ -44,6 +44,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private bool _isAxisHomed;
         private bool _isAxisMoving;
         private string _statusText = Loc.T("Motion.Ready", "准备就绪");
+        private string? _hardwareStatusText;
         private double _jogSpeedMmPerSec = 10.0;
         private double _absoluteMoveSpeedMmPerSec = 10.0;
         private double _relativeMoveSpeedMmPerSec = 10.0;
@@ -198,24 +199,25 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async Task HomeAsync(CancellationToken ct)
         {
             if (SelectedAxis == null || IsCommandBusy) return;
+            var axis = SelectedAxis;
             if (_host.MessageDialog != null)
             {
-                var confirm = await _host.MessageDialog.ShowConfirmAsync(FormatText("Motion.AxisControl.ConfirmHome", "确认对轴 {0} 执行回零操作？", SelectedAxis.Name), GetText("Motion.AxisControl.ConfirmHomeTitle", "回零确认"));
+                var confirm = await _host.MessageDialog.ShowConfirmAsync(FormatText("Motion.AxisControl.ConfirmHome", "确认对轴 {0} 执行回零操作？", axis.Name), GetText("Motion.AxisControl.ConfirmHomeTitle", "回零确认"));
                 if (confirm.Result != Prism.Dialogs.ButtonResult.OK)
                 {
                     return;
                 }
             }
-            // The lease is requested before IsCommandBusy is set and outside the try block. A
-            // refusal therefore returns early without touching the busy flag, and the finally
-            // block never runs for it.
-            IDisposable? lease = TryAcquireAxisLease(GetAxisHandle(SelectedAxis), "回零");
-            if (_leaseManager != null && lease == null) return; // 被其他服务独占
+            // The hardware axis and the lease are looked up inside the try block, so a row
+            // without a hardware axis is shown as status, and a refused lease returns through
+            // the finally block, which clears the busy flag again.
+            IDisposable? lease = null;
             IsCommandBusy = true;
             try
             {
-                var axis = SelectedAxis;
                 var axisHandle = GetAxisHandle(axis);
+                lease = TryAcquireAxisLease(axisHandle, "回零");
+                if (_leaseManager != null && lease == null) return; // 被其他服务独占
                 StatusText = FormatText("Motion.AxisControl.AxisHomeStartedFormat", "轴 {0} 开始回零", axis.Name);
                 _host.Logger.Info($"轴 {axis.Name} 开始回零");
 
@@ -244,10 +246,8 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                // SelectedAxis is read again here instead of using the local axis, so a selection
-                // change during the await names the newly selected axis in the message.
-                StatusText = FormatText("Motion.AxisControl.AxisHomeExceptionFormat", "轴 {0} 回零异常: {1}", SelectedAxis.Name, ex.Message);
-                _host.Logger.Error($"轴 {SelectedAxis.Name} 回零异常: {ex.Message}", ex);
+                StatusText = FormatText("Motion.AxisControl.AxisHomeExceptionFormat", "轴 {0} 回零异常: {1}", axis.Name, ex.Message);
+                _host.Logger.Error($"轴 {axis.Name} 回零异常: {ex.Message}", ex);
             }
             finally
             {
@@ -295,7 +295,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         // 与 MotionRuntimeEngine 共享同一 IMotionResourceLease 实例：
         // 工艺执行中手动操作被拒绝；手动操作中工艺调度等待
         private readonly IResourceLeaseManager? _leaseManager;
-        private IDisposable? _activeJogLease;  // 点动期间持有 lease，StopAsync 中释放
+        private readonly Dictionary<IMotionAxis, IDisposable> _activeJogLeases = new();  // 点动期间按轴持有 lease，StopAsync / JogStopAsync 中释放
 
         private int _isCommandBusy_JogPositive;
         private AsyncPermissionCommand? _jogPositiveCommand;
@@ -356,23 +356,26 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
 
         /// <summary>
         /// Starts a continuous jog. The lease is deliberately kept after this method returns, in
-        /// _activeJogLease, and is released only by StopAsync or JogStopAsync. Jogging does not set
-        /// IsCommandBusy, so Home and the move commands stay enabled while the axis jogs. Their
-        /// lease request is refused if the manager treats the ManualUI owner as exclusive.
+        /// _activeJogLeases under its axis, and is released by StopAsync or JogStopAsync on that
+        /// axis, when the jog fails to start, or in Dispose. Jogging does not set IsCommandBusy, so
+        /// Home and the move commands stay enabled while the axis jogs. Their lease request is
+        /// refused if the manager treats the ManualUI owner as exclusive.
         /// </summary>
         private async Task StartJogAsync(bool positive, CancellationToken ct)
         {
             if (SelectedAxis == null || IsCommandBusy) return;
-            var axisHandle = GetAxisHandle(SelectedAxis);
-            // 释放上一个 jog lease（如果残留）
-            _activeJogLease?.Dispose();
-            _activeJogLease = TryAcquireAxisLease(axisHandle, "点动");
-            // With no lease manager, TryAcquireAxisLease returns null even though nothing holds
-            // the axis, so null means refused only when a manager exists.
-            if (_leaseManager != null && _activeJogLease == null) return; // 被运行时占用
+            var axis = SelectedAxis;
+            IMotionAxis? axisHandle = null;
             try
             {
-                var axis = SelectedAxis;
+                axisHandle = GetAxisHandle(axis);
+                // 释放该轴上一个 jog lease（如果残留）
+                ReleaseJogLease(axisHandle);
+                var lease = TryAcquireAxisLease(axisHandle, "点动");
+                // With no lease manager, TryAcquireAxisLease returns null even though nothing holds
+                // the axis, so null means refused only when a manager exists.
+                if (_leaseManager != null && lease == null) return; // 被运行时占用
+                if (lease != null) _activeJogLeases[axisHandle] = lease;
                 // The jog speed is turned into a signed velocity, positive or negative according
                 // to direction. The log line uses Math.Abs of the speed, so it always shows a
                 // magnitude.
@@ -381,6 +384,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
 
                 if (!result.Success)
                 {
+                    ReleaseJogLease(axisHandle);
                     StatusText = FormatText("Motion.AxisControl.AxisJogFailedFormat", "轴 {0} 点动启动失败", axis.Name);
                     _host.Logger.Warn($"轴 {axis.Name} 点动启动失败");
                     return;
@@ -393,9 +397,15 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                StatusText = FormatText("Motion.AxisControl.AxisJogExceptionFormat", "轴 {0} 点动异常: {1}", SelectedAxis.Name, ex.Message);
-                _host.Logger.Error($"轴 {SelectedAxis.Name} 点动异常: {ex.Message}", ex);
+                if (axisHandle != null) ReleaseJogLease(axisHandle);
+                StatusText = FormatText("Motion.AxisControl.AxisJogExceptionFormat", "轴 {0} 点动异常: {1}", axis.Name, ex.Message);
+                _host.Logger.Error($"轴 {axis.Name} 点动异常: {ex.Message}", ex);
             }
+        }
+
+        private void ReleaseJogLease(IMotionAxis axisHandle)
+        {
+            if (_activeJogLeases.Remove(axisHandle, out var lease)) lease.Dispose();
         }
 
         private int _isCommandBusy_Stop;
@@ -404,10 +414,11 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async Task StopAsync(CancellationToken ct)
         {
             if (SelectedAxis == null) return;
+            var axis = SelectedAxis;
+            IMotionAxis? axisHandle = null;
             try
             {
-                var axis = SelectedAxis;
-                var axisHandle = GetAxisHandle(axis);
+                axisHandle = GetAxisHandle(axis);
                 await axisHandle.StopAsync(ct);
                 QueueRefreshSelectedAxisStatus();
                 StatusText = FormatText("Motion.AxisControl.AxisStoppedFormat", "轴 {0} 已停止", axis.Name);
@@ -415,13 +426,12 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                StatusText = FormatText("Motion.AxisControl.AxisStopFailedFormat", "轴 {0} 停止失败: {1}", SelectedAxis.Name, ex.Message);
-                _host.Logger.Error($"轴 {SelectedAxis.Name} 停止失败: {ex.Message}", ex);
+                StatusText = FormatText("Motion.AxisControl.AxisStopFailedFormat", "轴 {0} 停止失败: {1}", axis.Name, ex.Message);
+                _host.Logger.Error($"轴 {axis.Name} 停止失败: {ex.Message}", ex);
             }
             finally
             {
-                _activeJogLease?.Dispose();
-                _activeJogLease = null;
+                if (axisHandle != null) ReleaseJogLease(axisHandle);
             }
         }
         public System.Windows.Input.ICommand StopCommand => _stopCommand ??= new AsyncPermissionCommand(_securityService, "Motion.Move", () => ExecuteCommand_Stop(CancellationToken.None), () => CanStop());
@@ -447,23 +457,24 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async Task JogStopAsync(CancellationToken ct)
         {
             if (SelectedAxis == null) return;
+            var axis = SelectedAxis;
+            IMotionAxis? axisHandle = null;
             try
             {
-                var axis = SelectedAxis;
-                await AxisJogController.StopDirectAsync(GetAxisHandle(axis), ct);
+                axisHandle = GetAxisHandle(axis);
+                await AxisJogController.StopDirectAsync(axisHandle, ct);
                 QueueRefreshSelectedAxisStatus();
                 StatusText = FormatText("Motion.AxisControl.AxisStoppedFormat", "轴 {0} 已停止", axis.Name);
                 _host.Logger.Info($"轴 {axis.Name} 点动停止");
             }
             catch (Exception ex)
             {
-                StatusText = FormatText("Motion.AxisControl.AxisStopFailedFormat", "轴 {0} 停止失败: {1}", SelectedAxis.Name, ex.Message);
-                _host.Logger.Error($"轴 {SelectedAxis.Name} 点动停止失败: {ex.Message}", ex);
+                StatusText = FormatText("Motion.AxisControl.AxisStopFailedFormat", "轴 {0} 停止失败: {1}", axis.Name, ex.Message);
+                _host.Logger.Error($"轴 {axis.Name} 点动停止失败: {ex.Message}", ex);
             }
             finally
             {
-                _activeJogLease?.Dispose();
-                _activeJogLease = null;
+                if (axisHandle != null) ReleaseJogLease(axisHandle);
             }
         }
         public System.Windows.Input.ICommand JogStopCommand => _jogStopCommand ??= new AsyncPermissionCommand(_securityService, "Motion.Jog", () => ExecuteCommand_JogStop(CancellationToken.None), () => CanStopJog());
@@ -526,13 +537,14 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async Task AbsoluteMoveAsync(CancellationToken ct)
         {
             if (SelectedAxis == null || IsCommandBusy) return;
-            var axisHandle = GetAxisHandle(SelectedAxis);
-            IDisposable? lease = TryAcquireAxisLease(axisHandle, "绝对移动");
-            if (_leaseManager != null && lease == null) return;
+            var axis = SelectedAxis;
+            IDisposable? lease = null;
             IsCommandBusy = true;
             try
             {
-                var axis = SelectedAxis;
+                var axisHandle = GetAxisHandle(axis);
+                lease = TryAcquireAxisLease(axisHandle, "绝对移动");
+                if (_leaseManager != null && lease == null) return;
                 _host.Logger.Debug($"轴 {axis.Name} 绝对运动到 {AbsolutePositionMm}mm, 速度 {AbsoluteMoveSpeedMmPerSec}mm/s");
                 StatusText = FormatText("Motion.AxisControl.AxisAbsoluteMovingFormat", "轴 {0} 绝对移动中", axis.Name);
 
@@ -556,8 +568,8 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                StatusText = FormatText("Motion.AxisControl.AxisAbsoluteMoveExceptionFormat", "轴 {0} 绝对移动异常: {1}", SelectedAxis.Name, ex.Message);
-                _host.Logger.Error($"轴 {SelectedAxis.Name} 绝对运动异常: {ex.Message}", ex);
+                StatusText = FormatText("Motion.AxisControl.AxisAbsoluteMoveExceptionFormat", "轴 {0} 绝对移动异常: {1}", axis.Name, ex.Message);
+                _host.Logger.Error($"轴 {axis.Name} 绝对运动异常: {ex.Message}", ex);
             }
             finally
             {
@@ -588,13 +600,14 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async Task RelativeMoveAsync(CancellationToken ct)
         {
             if (SelectedAxis == null || IsCommandBusy) return;
-            var axisHandle = GetAxisHandle(SelectedAxis);
-            IDisposable? lease = TryAcquireAxisLease(axisHandle, "相对移动");
-            if (_leaseManager != null && lease == null) return;
+            var axis = SelectedAxis;
+            IDisposable? lease = null;
             IsCommandBusy = true;
             try
             {
-                var axis = SelectedAxis;
+                var axisHandle = GetAxisHandle(axis);
+                lease = TryAcquireAxisLease(axisHandle, "相对移动");
+                if (_leaseManager != null && lease == null) return;
                 _host.Logger.Debug($"轴 {axis.Name} 相对运动 {RelativeDistanceMm}mm, 速度 {RelativeMoveSpeedMmPerSec}mm/s");
                 StatusText = FormatText("Motion.AxisControl.AxisRelativeMovingFormat", "轴 {0} 相对移动中", axis.Name);
 
@@ -618,8 +631,8 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                StatusText = FormatText("Motion.AxisControl.AxisRelativeMoveExceptionFormat", "轴 {0} 相对移动异常: {1}", SelectedAxis.Name, ex.Message);
-                _host.Logger.Error($"轴 {SelectedAxis.Name} 相对运动异常: {ex.Message}", ex);
+                StatusText = FormatText("Motion.AxisControl.AxisRelativeMoveExceptionFormat", "轴 {0} 相对移动异常: {1}", axis.Name, ex.Message);
+                _host.Logger.Error($"轴 {axis.Name} 相对运动异常: {ex.Message}", ex);
             }
             finally
             {
@@ -650,19 +663,22 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async Task ZeroCurrentPositionAsync(CancellationToken ct)
         {
             if (SelectedAxis == null || IsCommandBusy) return;
+            var axis = SelectedAxis;
             if (_host.MessageDialog != null)
             {
-                var confirm = await _host.MessageDialog.ShowConfirmAsync(FormatText("Motion.AxisControl.ConfirmZero", "确认将轴 {0} 当前位置清零？此操作不可撤销。", SelectedAxis.Name), GetText("Motion.AxisControl.ConfirmZeroTitle", "清零确认"));
+                var confirm = await _host.MessageDialog.ShowConfirmAsync(FormatText("Motion.AxisControl.ConfirmZero", "确认将轴 {0} 当前位置清零？此操作不可撤销。", axis.Name), GetText("Motion.AxisControl.ConfirmZeroTitle", "清零确认"));
                 if (confirm.Result != Prism.Dialogs.ButtonResult.OK)
                 {
                     return;
                 }
             }
+            IDisposable? lease = null;
             IsCommandBusy = true;
             try
             {
-                var axis = SelectedAxis;
                 var axisHandle = GetAxisHandle(axis);
+                lease = TryAcquireAxisLease(axisHandle, "清零");
+                if (_leaseManager != null && lease == null) return;
                 bool success = await axisHandle.SetPositionAsync(0, ct);
 
                 if (success)
@@ -692,12 +708,13 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                StatusText = FormatText("Motion.AxisControl.AxisZeroCurrentPositionExceptionFormat", "轴 {0} 当前位置清零异常: {1}", SelectedAxis.Name, ex.Message);
-                _host.Logger.Error($"轴 {SelectedAxis.Name} 当前位置清零异常: {ex.Message}", ex);
+                StatusText = FormatText("Motion.AxisControl.AxisZeroCurrentPositionExceptionFormat", "轴 {0} 当前位置清零异常: {1}", axis.Name, ex.Message);
+                _host.Logger.Error($"轴 {axis.Name} 当前位置清零异常: {ex.Message}", ex);
             }
             finally
             {
                 IsCommandBusy = false;
+                lease?.Dispose();
             }
         }
         public System.Windows.Input.ICommand ZeroCurrentPositionCommand => _zeroCurrentPositionCommand ??= new AsyncPermissionCommand(_securityService, "Motion.Zero", () => ExecuteCommand_ZeroCurrentPosition(CancellationToken.None), () => CanOperateAxis());
@@ -723,10 +740,10 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async Task ClearAxisErrorAsync(CancellationToken ct)
         {
             if (SelectedAxis == null || IsCommandBusy) return;
+            var axis = SelectedAxis;
             IsCommandBusy = true;
             try
             {
-                var axis = SelectedAxis;
                 var axisHandle = GetAxisHandle(axis);
                 bool success = await axisHandle.ClearErrorAsync(ct);
 
@@ -748,8 +765,8 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                StatusText = FormatText("Motion.AxisControl.AxisClearErrorExceptionFormat", "轴 {0} 清错异常: {1}", SelectedAxis.Name, ex.Message);
-                _host.Logger.Error($"轴 {SelectedAxis.Name} 清错异常: {ex.Message}", ex);
+                StatusText = FormatText("Motion.AxisControl.AxisClearErrorExceptionFormat", "轴 {0} 清错异常: {1}", axis.Name, ex.Message);
+                _host.Logger.Error($"轴 {axis.Name} 清错异常: {ex.Message}", ex);
             }
             finally
             {
@@ -1381,10 +1398,14 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                     IsAxisEnabled = selectedAxisHandle.IsEnabled;
                     IsAxisHomed = selectedAxisHandle.IsHomed;
                     IsAxisMoving = !selectedAxisHandle.IsIdle;
-                    // StatusText is rebuilt from the hardware status on every UI refresh. That
-                    // means any message a command writes is overwritten within about one polling
-                    // interval while the view is active.
-                    StatusText = BuildStatusText(selectedAxisHandle.Status);
+                    // StatusText is rewritten from the hardware status only when that text changes,
+                    // so a message a command writes stays until the axis state changes.
+                    var hardwareStatusText = BuildStatusText(selectedAxisHandle.Status);
+                    if (hardwareStatusText != _hardwareStatusText)
+                    {
+                        _hardwareStatusText = hardwareStatusText;
+                        StatusText = hardwareStatusText;
+                    }
                 }
             });
         }
@@ -1549,7 +1570,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         /// <summary>
         /// Idempotent. Setting _disposed first means any dispatcher callbacks or refresh tasks
         /// already queued find it set and skip their work. The token source is cancelled before it
-        /// is disposed, so the loop sees the cancellation.
+        /// is disposed, so the loop sees the cancellation. Jog leases still held are released.
         /// </summary>
         public void Dispose()
         {
@@ -1566,6 +1587,8 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             _refreshCts.Cancel();
             _refreshCts.Dispose();
+            foreach (var lease in _activeJogLeases.Values) lease.Dispose();
+            _activeJogLeases.Clear();
         }
 
         /// <summary>获取当前状态的中文描述</summary>

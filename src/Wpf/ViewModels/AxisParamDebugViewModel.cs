@@ -113,6 +113,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             catch (Exception ex)
             {
                 _logger.Error($"轴 {_axisItem.Name} 执行运动异常: {ex.Message}", ex);
+                throw;
             }
             finally
             {
@@ -139,6 +140,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             catch (Exception ex)
             {
                 _logger.Error($"轴 {_axisItem.Name} 停止失败: {ex.Message}", ex);
+                throw;
             }
         }
 
@@ -549,15 +551,18 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
 
             var sCruise = distance - sAcc - sDec;
             // When ramping up and down does not fit into the distance, the peak velocity is
-            // lowered and the profile becomes triangular. Example: with a = d = 1000 and a
-            // distance of 5 mm, vp² = 25 + 2·1e6·5/2000 = 5025, so vp ≈ 70.9 mm/s.
+            // lowered so that sAcc + sDec equals the distance and the profile becomes triangular.
+            // Example: with start 5, a = d = 1000 and a distance of 5 mm,
+            // vp² = (2·1e6·5 + 1000·25) / 2000 = 5012.5, so vp ≈ 70.8 mm/s.
             if (sCruise <= 0 && distance > 0)
             {
                 // Reduced peak velocity for short-distance motion
-                var vp2 = _startVelocity * _startVelocity + 2 * effectiveAcceleration * effectiveDeceleration * distance / Math.Max(1, effectiveAcceleration + effectiveDeceleration);
+                var vp2 = (2 * effectiveAcceleration * effectiveDeceleration * distance + effectiveDeceleration * _startVelocity * _startVelocity) / (effectiveAcceleration + effectiveDeceleration);
                 if (vp2 >= 0)
                 {
-                    effectiveMaxVelocity = Math.Sqrt(vp2);
+                    // Kept at the start velocity or above, so the acceleration time stays >= 0 even
+                    // when the distance is too short to stop from the start velocity.
+                    effectiveMaxVelocity = Math.Max(_startVelocity, Math.Sqrt(vp2));
                     tAcc = effectiveAcceleration > 0 ? (effectiveMaxVelocity - _startVelocity) / effectiveAcceleration : 0;
                     tDec = effectiveDeceleration > 0 ? effectiveMaxVelocity / effectiveDeceleration : 0;
                     sAcc = _startVelocity * tAcc + 0.5 * effectiveAcceleration * tAcc * tAcc;
@@ -826,10 +831,10 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         {
             if (PlotModel.Series.Count >= 3)
             {
-                // A curve is shown when its own flag or ShowAllCurves is set.
-                PlotModel.Series[0].IsVisible = _showAcceleration || _showAllCurves;
-                PlotModel.Series[1].IsVisible = _showVelocity || _showAllCurves;
-                PlotModel.Series[2].IsVisible = _showPosition || _showAllCurves;
+                // A curve is shown when its own flag is set. ShowAllCurves sets all three flags.
+                PlotModel.Series[0].IsVisible = _showAcceleration;
+                PlotModel.Series[1].IsVisible = _showVelocity;
+                PlotModel.Series[2].IsVisible = _showPosition;
             }
 
             PlotModel.InvalidatePlot(true);

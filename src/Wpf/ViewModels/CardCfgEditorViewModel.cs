@@ -396,18 +396,19 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
     [PermissionCommand("Motion.CardConfig", CanExecute = nameof(CanTestConnection))]
     private async Task TestConnectionAsync(CancellationToken ct)
     {
-        if (_selectedCard == null) return;
+        var selectedCard = _selectedCard;
+        if (selectedCard == null) return;
 
         IsTesting = true;
         ConnectionTestResult = null;
 
         try
         {
-            _host.Logger.Info($"测试连接: {_selectedCard.Name} ({_selectedCard.CardType})");
+            _host.Logger.Info($"测试连接: {selectedCard.Name} ({selectedCard.CardType})");
 
             // A card that already exists in the running service is tested through that instance
             // instead of a new connection, which avoids opening the same hardware twice.
-            IMotionCard? existingCard = _host.CardService.Cards.FirstOrDefault(card => card.CardId == _selectedCard.CardId);
+            IMotionCard? existingCard = _host.CardService.Cards.FirstOrDefault(card => card.CardId == selectedCard.CardId);
             MotionCardConnectionTestResult result;
             if (existingCard != null)
             {
@@ -417,14 +418,15 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
                 {
                     // An initialized card is only status-polled, while an uninitialized one is
                     // initialized here. A return code of 0 means success, and any other code is
-                    // shown as the error number.
-                    int code = existingCard.IsInitialized ? existingCard.GetStatus() : existingCard.Initialize();
+                    // shown as the error number. The messages name the state before the call.
+                    bool wasInitialized = existingCard.IsInitialized;
+                    int code = wasInitialized ? existingCard.GetStatus() : existingCard.Initialize();
                     if (code != 0)
                     {
                         return new MotionCardConnectionTestResult
                         {
                             Success = false,
-                            Message = existingCard.IsInitialized
+                            Message = wasInitialized
                                 ? string.Format(Loc.T("Motion.CardConfig.StatusCheckFailedFormat", "状态检查失败，错误码: {0}"), code)
                                 : string.Format(Loc.T("Motion.CardConfig.InitFailedFormat", "初始化失败，错误码: {0}"), code)
                         };
@@ -433,7 +435,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
                     return new MotionCardConnectionTestResult
                     {
                         Success = true,
-                        Message = existingCard.IsInitialized
+                        Message = wasInitialized
                             ? Loc.T("Motion.CardConfig.ConnectSuccessReused", "连接成功（复用已创建实例）")
                             : Loc.T("Motion.ConnectionSuccess", "连接成功"),
                         AxisCount = existingCard.AxisCount,
@@ -446,17 +448,17 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
             }
             else
             {
-                result = await _host.CardCfg.TestConnectionAsync(_selectedCard).ConfigureAwait(true);
+                result = await _host.CardCfg.TestConnectionAsync(selectedCard).ConfigureAwait(true);
             }
 
             ConnectionTestResult = result.Success;
-            _selectedCard.IsConnected = result.Success;
+            selectedCard.IsConnected = result.Success;
 
             if (result.Success)
             {
                 // Channel counts come from the driver only on success. A failed test leaves the
                 // previous hardware report as it was.
-                _selectedCard.SetHardwareReport(
+                selectedCard.SetHardwareReport(
                     result.AxisCount,
                     result.DiCount,
                     result.DoCount,
@@ -469,7 +471,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
                 OnPropertyChanged(nameof(StatusText));
                 _applyHardwareCapacityCommand?.RaiseCanExecuteChanged();
 
-                if (_selectedCard.HasCapacityMismatch)
+                if (selectedCard.HasCapacityMismatch)
                 {
                     _host.Toast?.PublishToast(
                         Loc.T("Motion.CardConfig.MismatchToast", "测连成功：工程容量与硬件报告不一致，可点「采用硬件容量」或保留工程值。"),
@@ -480,20 +482,20 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
                     _host.Toast?.PublishToast(result.Message, ToastLevel.Success);
                 }
 
-                _host.Logger.Info($"连接测试完成: {_selectedCard.Name} - {result.Message}");
+                _host.Logger.Info($"连接测试完成: {selectedCard.Name} - {result.Message}");
             }
             else
             {
                 _statusText = result.Message;
                 OnPropertyChanged(nameof(StatusText));
-                _host.Logger.Warn($"连接测试失败: {_selectedCard.Name} - {result.Message}");
+                _host.Logger.Warn($"连接测试失败: {selectedCard.Name} - {result.Message}");
             }
         }
         catch (Exception ex)
         {
             ConnectionTestResult = false;
-            _selectedCard.IsConnected = false;
-            _host.Logger.Error($"连接测试失败: {_selectedCard.Name}", ex);
+            selectedCard.IsConnected = false;
+            _host.Logger.Error($"连接测试失败: {selectedCard.Name}", ex);
         }
         finally
         {

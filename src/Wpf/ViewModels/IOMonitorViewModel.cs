@@ -58,9 +58,9 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             // Reentrancy guard. A second invocation while one is still running returns at once,
             // with no write and no audit entry. The flag goes back to 0 in the finally block.
             if (Interlocked.CompareExchange(ref _isCommandBusy_ToggleDo, 1, 0) != 0) return;
-            // The entry starts as Success and only becomes Failure when ToggleDoAsync throws. A
-            // write refused by policy or safety, or an error handled inside ToggleDoAsync, returns
-            // normally and is logged as Success.
+            // The entry starts as Success and only becomes Failure when ToggleDoAsync throws,
+            // which includes a failed write. A write refused by policy or safety returns normally
+            // and is logged as Success.
             var _entry = new SecurityAuditEntry
             {
                 Action = "IO.Write",
@@ -828,7 +828,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
 
             var output = GetDigitalOutput(item);
-            // This read only computes the value passed to the safety check.
+            // This read computes the value that the safety check approves and that is written.
             var requestedValue = !output.Read();
 
             if (!await CheckDebugDoSafetyAsync(item, requestedValue))
@@ -838,14 +838,12 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
 
             try
             {
-                // Hardware access runs off the UI thread. Read, invert and Set happen together
-                // inside this delegate.
+                // Hardware access runs off the UI thread. The approved value is set inside this
+                // delegate.
                 await Task.Run(() =>
                 {
-                    // 读取当前状态
-                    var current = output.Read();
-                    // 取反输出（逻辑电平控制）
-                    var newState = !current;
+                    // 写入安全检查已批准的状态（逻辑电平控制）
+                    var newState = requestedValue;
                     // A false return from Set becomes an exception, which the catch below turns
                     // into status, log and dialog.
                     if (!output.Set(newState))
@@ -867,8 +865,8 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                // Errors are handled here and not rethrown, so the command's audit entry stays
-                // Success for a failed toggle.
+                // Errors are shown here and then rethrown, so the command's audit entry records
+                // Failure for a failed toggle.
                 StatusText = FormatText("Motion.IOMonitor.ToggleFailedFormat", "DO切换失败: {0}", Loc.T(ex.Message, null));
                 _host.Logger.Error($"DO切换失败: {ex.Message}", ex);
                 if (_host.MessageDialog is not null)
@@ -877,6 +875,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                         StatusText,
                         GetText("Motion.IOMonitor.SafetyTitle", "安全检查"));
                 }
+                throw;
             }
         }
 
