@@ -72,15 +72,15 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             // released before the audit write, and a failing audit write is swallowed so it cannot
             // mask the command's own result.
             if (Interlocked.CompareExchange(ref _isCommandBusy_Save, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Config", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Config", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             // Save catches its own exceptions and reports them through StatusText. The audit entry
             // is therefore recorded as a success unless something escapes SaveAxisParams.
             try { Save(); }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_Save, 0);
-                try { _audit?.Log(_entry); } catch { /* 审计写入失败不影响主流程 */ }
+                try { _audit?.Log(entry); } catch { /* 审计写入失败不影响主流程 */ }
             }
         }
 
@@ -128,16 +128,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             // the hardware call failed or the lease was refused. Failure is recorded only for
             // exceptions that escape.
             if (Interlocked.CompareExchange(ref _isCommandBusy_ToggleServo, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Enable", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Enable", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await ToggleServoAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_ToggleServo, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -180,16 +180,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_ToggleAllServo(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_ToggleAllServo, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Enable", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Enable", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await ToggleAllServoAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_ToggleAllServo, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -259,16 +259,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_Home(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_Home, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Home", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Home", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await HomeAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_Home, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -305,16 +305,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_JogPositive(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_JogPositive, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Jog", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Jog", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await JogPositiveAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_JogPositive, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -326,16 +326,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_JogNegative(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_JogNegative, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Jog", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Jog", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await JogNegativeAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_JogNegative, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -438,16 +438,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_Stop(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_Stop, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Move", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Move", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await StopAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_Stop, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -481,16 +481,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_JogStop(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_JogStop, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Jog", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Jog", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await JogStopAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_JogStop, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -518,16 +518,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_EmergencyStop(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_EmergencyStop, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.EStop", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.EStop", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await EmergencyStopAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_EmergencyStop, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -581,16 +581,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_AbsoluteMove(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_AbsoluteMove, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Move", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Move", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await AbsoluteMoveAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_AbsoluteMove, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -644,16 +644,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_RelativeMove(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_RelativeMove, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Move", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Move", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await RelativeMoveAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_RelativeMove, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -721,16 +721,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_ZeroCurrentPosition(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_ZeroCurrentPosition, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.Zero", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.Zero", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await ZeroCurrentPositionAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_ZeroCurrentPosition, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -777,16 +777,16 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         private async System.Threading.Tasks.Task ExecuteCommand_ClearAxisError(CancellationToken ct = default)
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_ClearAxisError, 1, 0) != 0) return;
-            var _entry = new SecurityAuditEntry { Action = "Motion.ClearError", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
+            var entry = new SecurityAuditEntry { Action = "Motion.ClearError", Username = _securityService?.CurrentUser?.Username ?? string.Empty, Result = AuditResult.Success };
             try
             {
                 await ClearAxisErrorAsync(ct).ConfigureAwait(true);
             }
-            catch (Exception _ex) { _entry.Result = AuditResult.Failure; _entry.Detail = _ex.Message; throw; }
+            catch (Exception ex) { entry.Result = AuditResult.Failure; entry.Detail = ex.Message; throw; }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_ClearAxisError, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 

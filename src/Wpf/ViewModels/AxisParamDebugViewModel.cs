@@ -861,7 +861,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
 
             // The entry starts as Success and changes to Failure only when an exception escapes
             // the move.
-            var _entry = new SecurityAuditEntry
+            var entry = new SecurityAuditEntry
             {
                 Action = "Motion.Move",
                 Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -875,8 +875,8 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                _entry.Result = AuditResult.Failure;
-                _entry.Detail = ex.Message;
+                entry.Result = AuditResult.Failure;
+                entry.Detail = ex.Message;
                 throw;
             }
             finally
@@ -884,7 +884,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                 Interlocked.Exchange(ref _isCommandBusy_ExecuteMove, 0);
                 // Audit logging errors are swallowed so that they cannot mask the move's own
                 // outcome or exception.
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 
@@ -901,7 +901,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
         {
             if (Interlocked.CompareExchange(ref _isCommandBusy_StopMove, 1, 0) != 0) return;
 
-            var _entry = new SecurityAuditEntry
+            var entry = new SecurityAuditEntry
             {
                 Action = "Motion.EStop",
                 Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -913,14 +913,14 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             }
             catch (Exception ex)
             {
-                _entry.Result = AuditResult.Failure;
-                _entry.Detail = ex.Message;
+                entry.Result = AuditResult.Failure;
+                entry.Detail = ex.Message;
                 throw;
             }
             finally
             {
                 Interlocked.Exchange(ref _isCommandBusy_StopMove, 0);
-                try { _audit?.Log(_entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
 

@@ -516,7 +516,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
         // Overlapping invocations are dropped, not queued. The flag is reset in finally, so a
         // failed run does not lock the command.
         if (Interlocked.CompareExchange(ref _isCommandBusy_AddCard, 1, 0) != 0) return;
-        var _entry = new SecurityAuditEntry
+        var entry = new SecurityAuditEntry
         {
             Action = "Motion.CardConfig",
             Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -526,10 +526,10 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
         {
             { AddCard(); }
         }
-        catch (Exception _ex)
+        catch (Exception ex)
         {
-            _entry.Result = AuditResult.Failed;
-            _entry.Detail = _ex.Message;
+            entry.Result = AuditResult.Failed;
+            entry.Detail = ex.Message;
             throw;
         }
         finally
@@ -537,7 +537,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
             Interlocked.Exchange(ref _isCommandBusy_AddCard, 0);
             // Audit logging failures are swallowed so they cannot hide the original exception that
             // is being rethrown.
-            try { _audit?.Log(_entry); } catch { }
+            try { _audit?.Log(entry); } catch { }
         }
     }
 
@@ -548,7 +548,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
     private async Task ExecuteCommand_DeleteCard(CancellationToken ct = default)
     {
         if (Interlocked.CompareExchange(ref _isCommandBusy_DeleteCard, 1, 0) != 0) return;
-        var _entry = new SecurityAuditEntry
+        var entry = new SecurityAuditEntry
         {
             Action = "Motion.CardConfig",
             Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -558,23 +558,23 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
         {
             // Cancelling the justification prompt is audited as Cancelled and skips the delete
             // entirely.
-            if (!RequestJustification("Motion.CardConfig", "DeleteCard", out var _justification))
-            { _entry.Result = AuditResult.Cancelled; _entry.Detail = "用户取消理由输入"; return; }
-            _entry.Justification = _justification;
+            if (!RequestJustification("Motion.CardConfig", "DeleteCard", out var justification))
+            { entry.Result = AuditResult.Cancelled; entry.Detail = "用户取消理由输入"; return; }
+            entry.Justification = justification;
             // ConfigureAwait(true) resumes on the UI thread so the finally block and any later UI
             // work stay on the dispatcher.
             await DeleteCardAsync(ct).ConfigureAwait(true);
         }
-        catch (Exception _ex)
+        catch (Exception ex)
         {
-            _entry.Result = AuditResult.Failed;
-            _entry.Detail = _ex.Message;
+            entry.Result = AuditResult.Failed;
+            entry.Detail = ex.Message;
             throw;
         }
         finally
         {
             Interlocked.Exchange(ref _isCommandBusy_DeleteCard, 0);
-            try { _audit?.Log(_entry); } catch { }
+            try { _audit?.Log(entry); } catch { }
         }
     }
 
@@ -585,7 +585,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
     private async Task ExecuteCommand_Save(CancellationToken ct = default)
     {
         if (Interlocked.CompareExchange(ref _isCommandBusy_Save, 1, 0) != 0) return;
-        var _entry = new SecurityAuditEntry
+        var entry = new SecurityAuditEntry
         {
             Action = "Motion.CardConfig",
             Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -595,16 +595,16 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
         {
             await SaveAsync(ct).ConfigureAwait(true);
         }
-        catch (Exception _ex)
+        catch (Exception ex)
         {
-            _entry.Result = AuditResult.Failed;
-            _entry.Detail = _ex.Message;
+            entry.Result = AuditResult.Failed;
+            entry.Detail = ex.Message;
             throw;
         }
         finally
         {
             Interlocked.Exchange(ref _isCommandBusy_Save, 0);
-            try { _audit?.Log(_entry); } catch { }
+            try { _audit?.Log(entry); } catch { }
         }
     }
 
@@ -615,7 +615,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
     private async Task ExecuteCommand_ApplyHardwareCapacity(CancellationToken ct = default)
     {
         if (Interlocked.CompareExchange(ref _isCommandBusy_ApplyHardwareCapacity, 1, 0) != 0) return;
-        var _entry = new SecurityAuditEntry
+        var entry = new SecurityAuditEntry
         {
             Action = "Motion.CardConfig",
             Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -625,16 +625,16 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
         {
             await ApplyHardwareCapacityAsync(ct).ConfigureAwait(true);
         }
-        catch (Exception _ex)
+        catch (Exception ex)
         {
-            _entry.Result = AuditResult.Failed;
-            _entry.Detail = _ex.Message;
+            entry.Result = AuditResult.Failed;
+            entry.Detail = ex.Message;
             throw;
         }
         finally
         {
             Interlocked.Exchange(ref _isCommandBusy_ApplyHardwareCapacity, 0);
-            try { _audit?.Log(_entry); } catch { }
+            try { _audit?.Log(entry); } catch { }
         }
     }
 
@@ -645,7 +645,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
     private async Task ExecuteCommand_TestConnection(CancellationToken ct = default)
     {
         if (Interlocked.CompareExchange(ref _isCommandBusy_TestConnection, 1, 0) != 0) return;
-        var _entry = new SecurityAuditEntry
+        var entry = new SecurityAuditEntry
         {
             Action = "Motion.CardConfig",
             Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -655,16 +655,16 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
         {
             await TestConnectionAsync(ct).ConfigureAwait(true);
         }
-        catch (Exception _ex)
+        catch (Exception ex)
         {
-            _entry.Result = AuditResult.Failed;
-            _entry.Detail = _ex.Message;
+            entry.Result = AuditResult.Failed;
+            entry.Detail = ex.Message;
             throw;
         }
         finally
         {
             Interlocked.Exchange(ref _isCommandBusy_TestConnection, 0);
-            try { _audit?.Log(_entry); } catch { }
+            try { _audit?.Log(entry); } catch { }
         }
     }
 

@@ -61,7 +61,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             // The entry starts as Success and only becomes Failure when ToggleDoAsync throws,
             // which includes a failed write. A write refused by policy or safety returns normally
             // and is logged as Success.
-            var _entry = new SecurityAuditEntry
+            var entry = new SecurityAuditEntry
             {
                 Action = "IO.Write",
                 Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -71,12 +71,12 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             {
                 await ToggleDoAsync(parameter, ct).ConfigureAwait(true);
             }
-            catch (Exception _ex)
+            catch (Exception ex)
             {
                 // The failure is recorded and then rethrown, so the command wrapper still sees the
                 // exception. The entry itself is written in finally on both paths.
-                _entry.Result = AuditResult.Failure;
-                _entry.Detail = _ex.Message;
+                entry.Result = AuditResult.Failure;
+                entry.Detail = ex.Message;
                 throw;
             }
             finally
@@ -86,7 +86,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                 Interlocked.Exchange(ref _isCommandBusy_ToggleDo, 0);
                 // Audit errors are swallowed here so they never replace the original exception or
                 // stop the finally block.
-                try { _audit?.Log(_entry); } catch (Exception _auditEx) { System.Diagnostics.Debug.WriteLine("[Audit] Failed to log: " + _auditEx.Message); }
+                try { _audit?.Log(entry); } catch (Exception auditEx) { System.Diagnostics.Debug.WriteLine("[Audit] Failed to log: " + auditEx.Message); }
             }
         }
 
@@ -99,7 +99,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             if (Interlocked.CompareExchange(ref _isCommandBusy_SetDa, 1, 0) != 0) return;
             // Starts as Success. A policy refusal or a bad number returns normally from SetDaAsync
             // and is logged as Success, while hardware rejection throws and is logged as Failure.
-            var _entry = new SecurityAuditEntry
+            var entry = new SecurityAuditEntry
             {
                 Action = "IO.Write",
                 Username = _securityService?.CurrentUser?.Username ?? string.Empty,
@@ -109,17 +109,17 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             {
                 await SetDaAsync(parameter, ct).ConfigureAwait(true);
             }
-            catch (Exception _ex)
+            catch (Exception ex)
             {
-                _entry.Result = AuditResult.Failure;
-                _entry.Detail = _ex.Message;
+                entry.Result = AuditResult.Failure;
+                entry.Detail = ex.Message;
                 throw;
             }
             finally
             {
                 // Cleared before auditing for the same reason as in the DO command.
                 Interlocked.Exchange(ref _isCommandBusy_SetDa, 0);
-                try { _audit?.Log(_entry); } catch (Exception _auditEx) { System.Diagnostics.Debug.WriteLine("[Audit] Failed to log: " + _auditEx.Message); }
+                try { _audit?.Log(entry); } catch (Exception auditEx) { System.Diagnostics.Debug.WriteLine("[Audit] Failed to log: " + auditEx.Message); }
             }
         }
         #endregion
