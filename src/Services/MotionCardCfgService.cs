@@ -178,7 +178,7 @@ namespace Plugin.Platform.Motion.Services
         {
             // Keys are derived from the card id, so changing CardId changes every card, axis and
             // IO key on the next save.
-            var card_options = new MotionCardOptions
+            var cardOptions = new MotionCardOptions
             {
                 CardType = card.CardType,
                 Key = HardwareResourceKeys.Card(card.CardId),
@@ -200,19 +200,19 @@ namespace Plugin.Platform.Motion.Services
                 // Axis keys use the list index, e.g. the third axis of card 1 is keyed from (1,
                 // 2).
                 axis.Key = HardwareResourceKeys.Axis(card.CardId, index);
-                card_options.Axis.Add(axis);
+                cardOptions.Axis.Add(axis);
             }
 
             foreach (IoChannelCfg channel in card.DiChannels)
-                card_options.Di.Add(BuildDigitalChannel(card.CardId, "DI", channel));
+                cardOptions.Di.Add(BuildDigitalChannel(card.CardId, "DI", channel));
             foreach (IoChannelCfg channel in card.DoChannels)
-                card_options.Do.Add(BuildDigitalChannel(card.CardId, "DO", channel));
+                cardOptions.Do.Add(BuildDigitalChannel(card.CardId, "DO", channel));
             foreach (IoChannelCfg channel in card.AiChannels)
-                card_options.Ai.Add(BuildAnalogChannel(card.CardId, "AI", channel));
+                cardOptions.Ai.Add(BuildAnalogChannel(card.CardId, "AI", channel));
             foreach (IoChannelCfg channel in card.AoChannels)
-                card_options.Ao.Add(BuildAnalogChannel(card.CardId, "AO", channel));
+                cardOptions.Ao.Add(BuildAnalogChannel(card.CardId, "AO", channel));
 
-            return card_options;
+            return cardOptions;
         }
 
         private static MotionIoChannelOptions BuildDigitalChannel(

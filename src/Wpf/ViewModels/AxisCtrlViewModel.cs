@@ -1504,7 +1504,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                 }
 
                 var selectedCard = _cardCfgEditorViewModel.SelectedCard;
-                var card = _host.CardService.Cards.FirstOrDefault(card => card.CardId == selectedCard.CardId);
+                var activeCard = _host.CardService.Cards.FirstOrDefault(card => card.CardId == selectedCard.CardId);
 
                 // 从当前轴控件中采集指定板卡的所有轴参数（orderby Index 保证与 cfg 文件中顺序一致）
                 var axisParams = Axes
@@ -1513,7 +1513,7 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                     .Select(AxisParamMapper.CreateParamFromViewModel)
                     .ToList();
 
-                _host.CardCfg.ApplyAxisParamsAndSave(_cardCfgEditorViewModel.Cards, selectedCard, axisParams, card);
+                _host.CardCfg.ApplyAxisParamsAndSave(_cardCfgEditorViewModel.Cards, selectedCard, axisParams, activeCard);
                 // After writing, the editor's motion parameters are reloaded. This can raise card
                 // events that rebuild Axes and reset the selection.
                 _cardCfgEditorViewModel.ReloadMotionAxisParamsAndVariables();

@@ -683,14 +683,14 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                 }
                 else
                 {
-                    var tDec2 = t - tAcc - cruiseTime;
+                    var tDecElapsed = t - tAcc - cruiseTime;
                     accel = IsSCurveMode
-                        ? -effectiveDeceleration * Math.Sin(((tDec <= 0 ? 1 : tDec2 / tDec) * Math.PI / 2))
+                        ? -effectiveDeceleration * Math.Sin(((tDec <= 0 ? 1 : tDecElapsed / tDec) * Math.PI / 2))
                         : -effectiveDeceleration;
                     // The velocity is held at zero or above so that the tail of the last step
                     // cannot drop below zero on the plot.
-                    velocity = Math.Max(0, effectiveMaxVelocity + accel * tDec2);
-                    var s = effectiveMaxVelocity * tDec2 - 0.5 * effectiveDeceleration * tDec2 * tDec2;
+                    velocity = Math.Max(0, effectiveMaxVelocity + accel * tDecElapsed);
+                    var s = effectiveMaxVelocity * tDecElapsed - 0.5 * effectiveDeceleration * tDecElapsed * tDecElapsed;
                     position = startPos + direction * (sAcc + sCruise + s);
                 }
 

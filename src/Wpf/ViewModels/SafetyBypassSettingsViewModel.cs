@@ -142,11 +142,11 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
             if (_bypass.IsBypassed) return Task.CompletedTask;
             // With no signed-in user the stored operator name is a localized placeholder, while
             // the audit entry gets an empty username.
-            var operator_ = _securityService?.CurrentUser?.Username
+            var operatorName = _securityService?.CurrentUser?.Username
                             ?? Loc.T("Motion.SafetyBypass.UnknownUser", "(未登录)");
-            _bypass.Set(true, operator_);
+            _bypass.Set(true, operatorName);
             _logger.Warn(
-                $"[SafetyBypass] 命令前置安全检查已被临时旁路（操作员={operator_}）。仅本次运行有效，重启自动恢复。");
+                $"[SafetyBypass] 命令前置安全检查已被临时旁路（操作员={operatorName}）。仅本次运行有效，重启自动恢复。");
             _toast?.PublishToast(Loc.T("Motion.SafetyBypass.EnabledToast", "⚠ 命令安全检查已临时旁路，重启后自动恢复。"), ToastLevel.Warning, 3000);
             return Task.CompletedTask;
         }
