@@ -524,7 +524,7 @@ public sealed class CardCfgEditorViewModel : SecuredObservableObject, IDisposabl
         };
         try
         {
-            { AddCard(); }
+            AddCard();
         }
         catch (Exception ex)
         {

@@ -725,12 +725,9 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                         // errors stay visible.
                         ApplyIoSnapshot(snapshot, updateStatusText: false);
                     });
-                    {
-                        int suppressed;
-                        // Reports recovery once, after an error streak ends, including how many
-                        // duplicate messages were suppressed.
-                        if (_refreshLogGate.Recovered(out suppressed, "")) _host.Logger.Info($"IO刷新已恢复{(suppressed > 0 ? $"（其间抑制 {suppressed} 条重复日志）" : "")}");
-                    }
+                    // Reports recovery once, after an error streak ends, including how many
+                    // duplicate messages were suppressed.
+                    if (_refreshLogGate.Recovered(out var suppressed, "")) _host.Logger.Info($"IO刷新已恢复{(suppressed > 0 ? $"（其间抑制 {suppressed} 条重复日志）" : "")}");
                 }
                 catch (OperationCanceledException)
                 {
@@ -843,22 +840,21 @@ namespace Plugin.Platform.Motion.Wpf.ViewModels
                 await Task.Run(() =>
                 {
                     // 写入安全检查已批准的状态（逻辑电平控制）
-                    var newState = requestedValue;
                     // A false return from Set becomes an exception, which the catch below turns
                     // into status, log and dialog.
-                    if (!output.Set(newState))
+                    if (!output.Set(requestedValue))
                     {
                         throw new InvalidOperationException("DO " + item.Code + " write was rejected by hardware or safety guard.");
                     }
                     
                     // 更新 IsActive (逻辑状态：1=有效/Active, 0=无效/Inactive)
-                    item.IsActive = newState;
+                    item.IsActive = requestedValue;
                     // 更新 IsLevelHigh (电平状态：1=高, 0=低)
                     // 根据 active-low 计算电平：
                     // 如果 ActiveLow=true (低电平有效)，有效时电平=低(false)，无效时电平=高(true)
                     // 所以 IsLevelHigh = IsActive XOR IsActiveLow
-                    item.IsLevelHigh = newState ^ item.IsActiveLow;
-                    _host.Logger.Debug($"DO[{item.Code}] active={newState} (ActiveLow={item.IsActiveLow})");
+                    item.IsLevelHigh = requestedValue ^ item.IsActiveLow;
+                    _host.Logger.Debug($"DO[{item.Code}] active={requestedValue} (ActiveLow={item.IsActiveLow})");
                 }, ct);
 
                 StatusText = FormatText("Motion.IOMonitor.ToggleSuccessFormat", "已切换 {0}", item.Code);
